@@ -58,22 +58,21 @@ namespace TsnPipe.Tests{
 			listener.Start();
 			string port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
 			Process p = start(new StringBuilder(), new[]{dir, "127.0.0.1", port, "user", "pass", "30"}.Concat(filter).ToArray());
-			string[] files = new string[0];
 			try{
 				feed(listener);
 				Stopwatch waited = Stopwatch.StartNew();
 				while(Directory.GetFiles(root, "*.TSN", SearchOption.AllDirectories).Length < expected && waited.ElapsedMilliseconds < 20000){
 					Thread.Sleep(100);
 				}
-			}finally{
 				p.Kill();
 				p.WaitForExit();
+				string[] files = Directory.Exists(dir) ? Directory.GetFiles(dir).OrderBy(f => f, StringComparer.Ordinal).ToArray() : new string[0];
+				return files.Select(f => (Path.GetFileName(f), File.ReadAllText(f))).ToArray();
+			}finally{
+				p.Kill();
 				listener.Stop();
+				Directory.Delete(root, true);
 			}
-			if(Directory.Exists(dir)) files = Directory.GetFiles(dir).OrderBy(f => f, StringComparer.Ordinal).ToArray();
-			var written = files.Select(f => (Path.GetFileName(f), File.ReadAllText(f))).ToArray();
-			Directory.Delete(root, true);
-			return written;
 		}
 
 		[Fact]
