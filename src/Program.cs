@@ -57,7 +57,7 @@ namespace TsnPipe{
 		// test reads 14 bytes from offset 6, so it needs len of at least 20.
 		if(len < 7) {return false;}
 		if(!byteArrayCompare(bcBytes, message, 0)) {return false;}
-		if(len > 20 && byteArrayCompare(offshoreBytes, message, 6)) {return true;}
+		if(len >= 20 && byteArrayCompare(offshoreBytes, message, 6)) {return true;}
 		foreach(byte[] sport in validSports){
 			if(byteArrayCompare(sport, message, 3)){
 				foreach(byte[] type in validTypes){
@@ -193,9 +193,9 @@ namespace TsnPipe{
 											Console.WriteLine("Creating target directory {0}...", writedir);
 											Directory.CreateDirectory(writedir);
 										}
-										FileStream w = File.Create(filename, bufcount);
-										w.Write(chunk, 0, bufcount);
-										w.Close();
+										using(FileStream w = File.Create(filename, bufcount)){
+											w.Write(chunk, 0, bufcount);
+										}
 										// The file is written under .TMP and renamed to .TSN only
 										// once it is complete. A reader watching for .TSN files
 										// therefore never sees a partial write.
