@@ -98,7 +98,6 @@ namespace TsnPipe{
 		// Epoch for file names. Milliseconds elapsed since this date keep the 8-digit base36 names
 		// short.
 		long millenium = new DateTime(2009, 05, 22).Ticks/10000;
-		ASCIIEncoding enc = new ASCIIEncoding();
 		string line;
 
 		while(true){
