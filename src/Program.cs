@@ -97,7 +97,7 @@ namespace TsnPipe{
 		string writedir = Path.GetDirectoryName(writepath + Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
 		// Epoch for file names. Milliseconds elapsed since this date keep the 8-digit base36 names
 		// short.
-		long millenium = new DateTime(2009, 05, 22).Ticks/10000;
+		long epochMs = new DateTime(2009, 05, 22).Ticks/10000;
 		string line;
 
 		while(true){
@@ -162,15 +162,15 @@ namespace TsnPipe{
 							}else if(buffer[i] == 4){
 								if(inamessage){
 									
-									string msg2 = enc.GetString(chunk, 0, bufcount);
-									if(filter == null || filter.Match(msg2).Success){
+									string message = enc.GetString(chunk, 0, bufcount);
+									if(filter == null || filter.Match(message).Success){
 										// Ticks are 100 ns units, so dividing by 10000 gives
-										// milliseconds since year 1, and subtracting millenium
+										// milliseconds since year 1, and subtracting epochMs
 										// gives milliseconds since that start date. For example, 1
 										// day after it is 86400000 ms, which base36 renders as
 										// "001FF6Z4".
 										long nowMs = DateTime.Now.Ticks/10000;
-										string filename = writedir + base36(nowMs - millenium, 8) + ".TMP";
+										string filename = writedir + base36(nowMs - epochMs, 8) + ".TMP";
 										// remove \n from the stream in place to make it similar to windows sockets
 										int oidx = 0;
 										int nidx = 0;
@@ -228,8 +228,8 @@ namespace TsnPipe{
 				}
 			}catch(System.IO.IOException ex){
 				Console.WriteLine("Ioexception:"+ex.ToString());
-			}catch(System.Net.Sockets.SocketException ex2){
-				Console.WriteLine("SocketException:"+ex2.ToString());
+			}catch(System.Net.Sockets.SocketException ex){
+				Console.WriteLine("SocketException:"+ex.ToString());
 			}
 		    // Only IO and socket errors reach this point. Any other exception leaves the loop and
 		    // ends the program through Main.
